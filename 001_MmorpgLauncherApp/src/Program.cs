@@ -1,0 +1,35 @@
+namespace Mmorpg.Launcher.App;
+
+public static class Program
+{
+    [STAThread]
+    public static int Main(string[] arguments)
+    {
+        Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
+
+        var startupOptions = LauncherStartupOptions.Parse(arguments);
+        // Remove stale .old backups left behind by earlier self-updates.
+        var layout = LauncherPlatform.Running;
+        if (layout is not null)
+        {
+            try
+            {
+                LauncherSelfUpdater.DeleteStaleBackups(LauncherLayout.RunningRoot, layout);
+            }
+            catch (Exception error) when (error is IOException or UnauthorizedAccessException)
+            {
+                // A leftover .old is cosmetic; refusing to start over it is not.
+            }
+
+            // Relocate the patcher and crash-report tool into their dedicated folder on every normal start.
+            if (LauncherIdentity.Running is not null)
+                LauncherLayout.MoveToolsIntoPlace(LauncherLayout.RunningRoot, layout);
+        }
+
+        using var launcher = new LauncherForm(startupOptions);
+        Application.Run(launcher);
+        return launcher.ExitCode;
+    }
+}

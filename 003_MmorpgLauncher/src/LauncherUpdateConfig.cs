@@ -1,0 +1,3 @@
+namespace Mmorpg.Launcher;
+
+public sealed record LauncherUpdateConfig(string DescriptorUrl, string CaPath);
