@@ -5,7 +5,9 @@ public static class Program
     [STAThread]
     public static int Main(string[] arguments)
     {
+#if NET
         Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
+#endif
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
 

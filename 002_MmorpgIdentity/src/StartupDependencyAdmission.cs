@@ -1,5 +1,18 @@
 namespace Mmorpg.Identity;
 
+public enum StartupDependencyDisposition
+{
+    Ready,
+    Retry,
+    Fatal
+}
+
+public enum StartupDependencyWaitOutcome
+{
+    Ready,
+    Fatal
+}
+
 public readonly record struct StartupDependencyProbeResult(
     StartupDependencyDisposition Disposition,
     string Code)
@@ -22,7 +35,7 @@ public sealed class StartupDependencyLatch
 
     private int _isOpen;
 
-    public bool IsOpen => Volatile.Read(in _isOpen) != 0;
+    public bool IsOpen => Volatile.Read(ref _isOpen) != 0;
 
     public void Open()
     {

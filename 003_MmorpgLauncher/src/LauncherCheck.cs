@@ -6,7 +6,7 @@ namespace Mmorpg.Launcher;
 /// <summary>
 /// What a self-check found.
 /// </summary>
-public sealed record LauncherCheck(LauncherCheckKind Kind, string? Version, string Detail)
+public sealed record LauncherCheck(LauncherCheckKind Kind, string? Version, string Detail = "")
 {
     /// <summary>Whether the channel offers a newer release than the one running.</summary>
     public bool Behind => Kind == LauncherCheckKind.Available;

@@ -166,7 +166,7 @@ public static class LauncherLayout
     /// <summary>
     /// The release members that belong in <see cref="ToolsFolder"/>.
     /// </summary>
-    public static readonly IReadOnlySet<string> ToolFiles = new HashSet<string>(StringComparer.Ordinal)
+    public static readonly ISet<string> ToolFiles = new HashSet<string>(StringComparer.Ordinal)
     {
         "escaped-fae-launcher.exe",
     };

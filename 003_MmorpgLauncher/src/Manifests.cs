@@ -4,6 +4,8 @@ using System.Text.RegularExpressions;
 
 namespace Mmorpg.Launcher;
 
+public sealed record ArchiveInfo(string Url, string Sha256, long SizeBytes);
+public sealed record ReleaseIdentity(string ReleaseId, string SourceRevision, int GameplayProtocol, int ChatProtocol, string Platform, string Entrypoint, string PublishedAt, string? WorldVersion);
 public sealed record ReleaseManifest(ReleaseIdentity Identity, ArchiveInfo Archive, string ArchiveUrl)
 {
     public string ReleaseId => Identity.ReleaseId;

@@ -1,0 +1,10 @@
+namespace Mmorpg.Launcher;
+
+public enum LauncherCheckKind
+{
+    Current,
+    Available,
+    Unpackaged,
+    Unconfigured,
+    Unknown
+}
