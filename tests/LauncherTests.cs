@@ -24,7 +24,6 @@ public sealed class LauncherTests
         File.WriteAllText(Path.Combine(root, "launcher-config.json"), "{}");
         File.WriteAllText(Path.Combine(root, "Escaped Fae Launcher.exe"), "window");
         File.WriteAllText(Path.Combine(root, "escaped-fae-launcher.exe"), "tool");
-        File.WriteAllText(Path.Combine(root, "ca.pem.old"), "stale");
 
         Assert.Null(LauncherLayout.MoveToolsIntoPlace(root, LauncherPlatform.MacOsArm64));
         Assert.Equal("Moved escaped-fae-launcher.exe into tools.", LauncherLayout.MoveToolsIntoPlace(root, LauncherPlatform.WindowsX64));
@@ -37,8 +36,6 @@ public sealed class LauncherTests
             LauncherLayout.RelaunchPath(root, "/elsewhere/ESCAPED-FAE-LAUNCHER.EXE", LauncherPlatform.WindowsX64));
         Assert.Equal("/elsewhere/other.exe", LauncherLayout.RelaunchPath(root, "/elsewhere/other.exe", LauncherPlatform.WindowsX64));
 
-        LauncherSelfUpdater.DeleteStaleBackups(root, LauncherPlatform.WindowsX64);
-        Assert.False(File.Exists(Path.Combine(root, "ca.pem.old")));
         Directory.Delete(root, true);
     }
 

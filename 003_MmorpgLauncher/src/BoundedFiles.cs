@@ -31,7 +31,7 @@ public static class BoundedFiles
 
     public static bool ContainsPemCertificate(byte[] bytes) => PemCertificates(bytes).Count > 0;
 
-    public static List<X509Certificate2> PemCertificates(byte[] bytes)
+    internal static List<X509Certificate2> PemCertificates(byte[] bytes)
     {
         var certificates = new List<X509Certificate2>();
         foreach (Match block in Regex.Matches(Encoding.ASCII.GetString(bytes),

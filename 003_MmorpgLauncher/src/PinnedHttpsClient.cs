@@ -27,11 +27,10 @@ public sealed class PinnedHttpsClient : ILauncherTransport, IDisposable
         var handler = new HttpClientHandler
         {
             AllowAutoRedirect = false,
-            UseProxy = false,
             ServerCertificateCustomValidationCallback = (_, certificate, _, errors) =>
                 certificate is not null && IsTrusted(certificate, errors)
         };
-        _client = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(60) };
+        _client = new HttpClient(handler);
     }
 
     private bool IsTrusted(X509Certificate2 certificate, SslPolicyErrors errors)
