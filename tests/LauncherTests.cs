@@ -13,7 +13,8 @@ public sealed class LauncherTests
 
         var chosen = LauncherStartupOptions.Parse(["--region", "eu", "--continue"]);
         Assert.Equal(("eu", true, true), (chosen.RegionId, chosen.Continue, chosen.SelfUpdate));
-        Assert.Equal(["--region", "eu", "--continue"], chosen.RelaunchArguments("na"));
+        Assert.Equal(["--region", "eu", "--continue"], chosen.RelaunchArguments("eu"));
+        Assert.Equal("na", LauncherStartupOptions.Parse(chosen.RelaunchArguments("na")).RegionId);
     }
 
     [Fact]

@@ -68,7 +68,7 @@ public sealed record LauncherStartupOptions(
     public IReadOnlyList<string> RelaunchArguments(string? selectedRegionId)
     {
         var arguments = new List<string>(LauncherArguments);
-        if (selectedRegionId is not null && RegionId is null)
+        if (selectedRegionId is not null && selectedRegionId != RegionId)
         {
             arguments.Add("--region");
             arguments.Add(selectedRegionId);
