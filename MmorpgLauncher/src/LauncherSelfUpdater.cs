@@ -1,3 +1,4 @@
+using System.Collections.ObjectModel;
 using System.Text.Json;
 
 namespace Mmorpg.Launcher;
@@ -227,7 +228,7 @@ public sealed class LauncherSelfUpdater
         _output($"Moving to Escaped Fae Launcher {descriptor.LauncherVersion}…");
         return new LauncherRelaunch(
             setupPath,
-            new FixedList<string>(new[] { "/S", "/MIGRATEFROM=" + old })) { RawArguments = "/S /MIGRATEFROM=" + old };
+            new ReadOnlyCollection<string>(new[] { "/S", "/MIGRATEFROM=" + old })) { RawArguments = "/S /MIGRATEFROM=" + old };
     }
 
     private LauncherRelaunch Install(LauncherDescriptor descriptor, byte[] payload)
