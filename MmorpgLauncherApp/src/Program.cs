@@ -13,21 +13,21 @@ public static class Program
 
         var startupOptions = LauncherStartupOptions.Parse(arguments);
         // Remove stale .old backups left behind by earlier self-updates.
-        var layout = LauncherPlatform.Running;
-        if (layout is not null)
+        var platform = LauncherPlatform.Running;
+        if (platform is not null)
         {
             try
             {
-                LauncherSelfUpdater.DeleteStaleBackups(LauncherLayout.RunningRoot, layout);
+                LauncherSelfUpdater.DeleteStaleBackups(LauncherLayout.RunningRoot, platform);
             }
             catch (Exception error) when (error is IOException or UnauthorizedAccessException)
             {
                 // A leftover .old is cosmetic; refusing to start over it is not.
             }
 
-            // Relocate the patcher and crash-report tool into their dedicated folder on every normal start.
+            // Move the command-line launcher into its tools folder on every normal start.
             if (LauncherIdentity.Running is not null)
-                LauncherLayout.MoveToolsIntoPlace(LauncherLayout.RunningRoot, layout);
+                LauncherLayout.MoveToolsIntoPlace(LauncherLayout.RunningRoot, platform);
         }
 
         using var launcher = new LauncherForm(startupOptions);
