@@ -14,7 +14,7 @@ public static class LauncherLayout
     /// <summary>A release member that is not a tool file stays at the top level of the install.</summary>
     public static string InstalledRelativePath(string packageName)
     {
-        return LauncherLayout.ToolFiles.Contains(packageName)
+        return ToolFiles.Contains(packageName)
             ? Path.Combine(ToolsFolder, packageName)
             : packageName;
     }
@@ -38,7 +38,7 @@ public static class LauncherLayout
             return directory;
         }
 
-        if (string.Equals(Path.GetFileName(directory), LauncherLayout.ToolsFolder, StringComparison.OrdinalIgnoreCase))
+        if (string.Equals(Path.GetFileName(directory), ToolsFolder, StringComparison.OrdinalIgnoreCase))
         {
             string? parent = Path.GetDirectoryName(directory);
             if (parent is not null && File.Exists(Path.Combine(parent, "launcher-config.json")))
@@ -91,7 +91,7 @@ public static class LauncherLayout
     /// A progress line, a failure line, or null when there was nothing to move.
     /// </returns>
     /// <remarks>
-    /// Windows-only. Every legacy top-level file in <see cref="LauncherLayout.ToolFiles"/>
+    /// Windows-only. Every legacy top-level file in <see cref="ToolFiles"/>
     /// is moved, not only the one running this update.
     /// </remarks>
     public static string? MoveToolsIntoPlace(string root, LauncherPlatform platform)
@@ -110,7 +110,7 @@ public static class LauncherLayout
         }
 
         List<string> moved = new();
-        foreach (string packageName in LauncherLayout.ToolFiles)
+        foreach (string packageName in ToolFiles)
         {
             string oldPath = Path.Combine(root, packageName);
             if (!File.Exists(oldPath))
@@ -118,7 +118,7 @@ public static class LauncherLayout
                 continue;
             }
 
-            string newPath = LauncherLayout.InstalledPath(root, packageName);
+            string newPath = InstalledPath(root, packageName);
             string preservedPath = newPath + ".old";
             bool hadInstalledFile = false;
             try
@@ -154,13 +154,13 @@ public static class LauncherLayout
                 }
 
                 return
-                    $"The command-line launcher could not be moved into {LauncherLayout.ToolsFolder}: {error.GetType().Name}.";
+                    $"The command-line launcher could not be moved into {ToolsFolder}: {error.GetType().Name}.";
             }
         }
 
         return moved.Count == 0
             ? null
-            : $"Moved {string.Join(", ", moved)} into {LauncherLayout.ToolsFolder}.";
+            : $"Moved {string.Join(", ", moved)} into {ToolsFolder}.";
     }
 
     /// <summary>

@@ -44,7 +44,7 @@ public sealed record LauncherRelaunch(string ExecutablePath, IReadOnlyList<strin
         try
         {
             return Process.Start(StartInfo())
-                ?? throw new LauncherException("The updated launcher was installed but could not be started.", null);
+                ?? throw new LauncherException("The updated launcher was installed but could not be started.");
         }
         catch (Exception error) when (error is Win32Exception or IOException or InvalidOperationException)
         {

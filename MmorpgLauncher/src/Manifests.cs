@@ -72,7 +72,7 @@ public static partial class Manifests
     internal static string PublishedAt(JsonElement element)
     {
         if (StrictJson.AsString(element) is not { } value || value.Length > 64) throw new LauncherException("Release publishedAt must be an ISO timestamp.");
-        if (!DateTimeOffset.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out _) || (!value.EndsWith('Z') && !System.Text.RegularExpressions.Regex.IsMatch(value, @"[+-]\d{2}:\d{2}\z"))) throw new LauncherException("Release publishedAt must include a timezone.");
+        if (!DateTimeOffset.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out _) || (!value.EndsWith('Z') && !Regex.IsMatch(value, @"[+-]\d{2}:\d{2}\z"))) throw new LauncherException("Release publishedAt must include a timezone.");
         return value;
     }
 
